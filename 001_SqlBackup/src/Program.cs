@@ -55,7 +55,7 @@ namespace SqlBackup
         private static byte[] getBytes(string s, string encodingName = "UTF-8")
         {
             if (s != null)
-                return System.Text.Encoding.GetEncoding(encodingName).GetBytes(s);
+                return System.Text.Encoding.GetEncoding(encodingName).GetBytes(s + "\0");
 
             return null;
         }

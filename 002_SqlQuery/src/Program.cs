@@ -41,7 +41,7 @@ namespace SqlQuery
                 return null;
             }
             // Throws for an unknown encoding name.
-            return System.Text.Encoding.GetEncoding(encodingName).GetBytes(s);
+            return System.Text.Encoding.GetEncoding(encodingName).GetBytes(s + "\0");
         }
 
         //write to ini
