@@ -64,7 +64,7 @@ namespace SqlBackup
         /// Values are written as UTF-8 bytes through the ANSI entry point, so readers of this file
         /// must decode it as UTF-8.
         /// </summary>
-        private static void writeIni(string lpApplicationName, string lpKeyName, string lpString)
+        internal static void writeIni(string lpApplicationName, string lpKeyName, string lpString)
         {
             string tempFile = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DortavikBR\\database.ini";
             WritePrivateProfileString(getBytes(lpApplicationName), getBytes(lpKeyName), getBytes(lpString), tempFile);
@@ -114,7 +114,7 @@ namespace SqlBackup
         /// A missing file or a missing count attribute gives 0; a count that is not a number
         /// throws.
         /// </summary>
-        private static int GetBackupCount(string imgXmlPath)
+        internal static int GetBackupCount(string imgXmlPath)
         {
             int ret = 0;
             if (File.Exists(imgXmlPath))
