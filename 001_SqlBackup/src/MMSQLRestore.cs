@@ -75,9 +75,10 @@ namespace SQLBackupRestore
                             else if (record.GetAttribute("BackupType") == ((int)BackupType.FullBackup).ToString())
                                 full = record;
                         }
-                        if (chain.Count == 0 || (chain[0].GetAttribute("BackupType") == ((int)BackupType.Inc).ToString() && full == null))
+                        bool isInc = chain.Count > 0 && chain[0].GetAttribute("BackupType") == ((int)BackupType.Inc).ToString();
+                        if (chain.Count == 0 || (isInc && full == null))
                             return MMSQLBackup.Finish(ErrorStatus.RestoreErr);
-                        if (chain[0].GetAttribute("BackupType") == ((int)BackupType.Inc).ToString())
+                        if (isInc)
                             chain.Insert(0, full);
                         foreach (XmlElement record in chain)
                         {
