@@ -56,6 +56,8 @@ namespace SQLBackupRestore
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.Load(MMSQLBackup.ImagePath(parame.backupPath, parame.taskGuid));
+                    // Without the origin path, files go into the instance's default data folder.
+                    string dataPath = parame.IsOriginPath ? null : MMSQLBackup.Query(conn, "SELECT SERVERPROPERTY('InstanceDefaultDataPath')").Rows[0][0].ToString();
                     int done = 0;
                     foreach (string database in parame.Databases)
                     {
@@ -89,7 +91,7 @@ namespace SQLBackupRestore
                         {
                             if (isCancel)
                                 return MMSQLBackup.Finish(ErrorStatus.UserCancel);
-                            RestoreFile(conn, database, chain[i].GetAttribute("FileName"), i == chain.Count - 1);
+                            RestoreFile(conn, database, chain[i].GetAttribute("FileName"), i == chain.Count - 1, dataPath);
                         }
                         CMN.writeConfigIni("Progress", "Percent", (++done * 100 / parame.Databases.Count).ToString());
                     }
@@ -103,7 +105,7 @@ namespace SQLBackupRestore
             return MMSQLBackup.Finish(ErrorStatus.OK);
         }
 
-        private void RestoreFile(SqlConnection conn, string database, string fileName, bool recovery)
+        private void RestoreFile(SqlConnection conn, string database, string fileName, bool recovery, string dataPath)
         {
             string raw = parame.backupPath + fileName + ".raw";
             using (GZipStream input = new GZipStream(File.OpenRead(parame.backupPath + fileName), CompressionMode.Decompress))
@@ -116,9 +118,8 @@ namespace SQLBackupRestore
                 if (parame.IsOverWrite)
                     options.Add("REPLACE");
                 options.Add(recovery ? "RECOVERY" : "NORECOVERY");
-                if (!parame.IsOriginPath)
+                if (dataPath != null)
                 {
-                    string dataPath = MMSQLBackup.Query(conn, "SELECT SERVERPROPERTY('InstanceDefaultDataPath')").Rows[0][0].ToString();
                     DataTable files = MMSQLBackup.Query(conn, "RESTORE FILELISTONLY FROM DISK = @file", "@file", raw);
                     for (int i = 0; i < files.Rows.Count; i++)
                     {
