@@ -39,7 +39,8 @@ namespace Tests
 
         Process StartServer(string instance, int port, string data, string version)
         {
-            Process p = Start("mono", string.Format("{0}/stubs/SqlServer/bin/Debug/net48/SqlServer.exe {1} {2} {3} sa secret {4}", Root, instance, port, data, version));
+            // The password holds a hyphen, which SqlQuery must take as a value, not as a flag.
+            Process p = Start("mono", string.Format("{0}/stubs/SqlServer/bin/Debug/net48/SqlServer.exe {1} {2} {3} sa top-secret {4}", Root, instance, port, data, version));
             p.StandardOutput.ReadLine();
             return p;
         }

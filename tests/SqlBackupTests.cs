@@ -24,12 +24,12 @@ namespace Tests
         string Backup(int type, string attributes, params string[] databases)
         {
             return string.Format("<Task SqlType=\"0\" TaskType=\"0\" TaskGuid=\"t\" BackupPath=\"{0}\" BackupType=\"{1}\" CompreLevel=\"2\" {2}>{3}</Task>", bk, type, attributes,
-                string.Concat(databases.Select(d => "<Database Instance=\".\" UserName=\"sa\" Password=\"secret\" Database=\"" + d + "\" ImgPassword=\"pw\" LoginType=\"1\" />")));
+                string.Concat(databases.Select(d => "<Database Instance=\".\" UserName=\"sa\" Password=\"top-secret\" Database=\"" + d + "\" ImgPassword=\"pw\" LoginType=\"1\" />")));
         }
 
         string Restore(string database, int id, string attributes, string instance = ".")
         {
-            return string.Format("<Task SqlType=\"0\" TaskType=\"1\" TaskGuid=\"t\" BackupPath=\"{0}\" {1}><Database Instance=\"{2}\" UserName=\"sa\" Password=\"secret\" Database=\"{3}\" BackupId=\"{4}\" LoginType=\"1\" /></Task>",
+            return string.Format("<Task SqlType=\"0\" TaskType=\"1\" TaskGuid=\"t\" BackupPath=\"{0}\" {1}><Database Instance=\"{2}\" UserName=\"sa\" Password=\"top-secret\" Database=\"{3}\" BackupId=\"{4}\" LoginType=\"1\" /></Task>",
                 bk, attributes, instance, database, id);
         }
 
@@ -126,7 +126,7 @@ namespace Tests
         public void B4_BackupHistoryIsCopiedOnceAndRestorable()
         {
             string source = Directory.CreateDirectory(bk + "source").FullName;
-            using (SqlConnection conn = new SqlConnection("Data Source=.;User ID=sa;Password=secret"))
+            using (SqlConnection conn = new SqlConnection("Data Source=.;User ID=sa;Password=top-secret"))
             {
                 conn.Open();
                 foreach (string name in new[] { "a", "b" })

@@ -35,7 +35,7 @@ namespace Tests
         [Fact]
         public void Q2_ListsTheDatabasesOfTheDefaultInstance()
         {
-            host.Run("SqlQuery", "-server", ".", "-userName", "sa", "-password", "secret", "-auth", "sql");
+            host.Run("SqlQuery", "-server", ".", "-userName", "sa", "-password", "top-secret", "-auth", "sql");
             string[] databases = Host.Ini("MSSQLSERVER", "Database").Split(',');
             Assert.Equal(new[] { "master", "tempdb", "model", "msdb" }, databases.Take(4));
             Assert.Contains("sales", databases);
@@ -45,7 +45,7 @@ namespace Tests
         [Fact]
         public void Q2_WritesANamedInstanceUnderItsOwnName()
         {
-            host.Run("SqlQuery", "-server", "localhost\\SQLEXPRESS", "-userName", "sa", "-password", "secret");
+            host.Run("SqlQuery", "-server", "localhost\\SQLEXPRESS", "-userName", "sa", "-password", "top-secret");
             Assert.StartsWith("master,tempdb,model,msdb", Host.Ini("SQLEXPRESS", "Database"));
             Assert.Equal("0", Host.Ini(Key, "Error"));
         }

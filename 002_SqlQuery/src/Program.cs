@@ -236,7 +236,7 @@ namespace SqlQuery
 
         public static bool checkArgs(String arg)
         {
-            return arg.Contains("-");
+            return arg.StartsWith("-");
         }
 
         static void Main(string[] args)
@@ -272,10 +272,10 @@ namespace SqlQuery
                 //Get the instance name
                 if (command.Equals("-server"))
                 {
-                    // The flag takes the next argument as its value. If that argument contains
-                    // '-', i is stepped back so it is parsed as the next flag and this value stays
-                    // empty. The same holds for the other flags. A flag given as the last argument
-                    // throws IndexOutOfRangeException, which nothing here catches.
+                    // The flag takes the next argument as its value. If that argument starts
+                    // with '-', i is stepped back so it is parsed as the next flag and this value
+                    // stays empty. The same holds for the other flags. A flag given as the last
+                    // argument throws IndexOutOfRangeException, which nothing here catches.
                     server = args[++i];
                     if (checkArgs(server))
                     {
