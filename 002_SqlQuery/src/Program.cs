@@ -275,8 +275,8 @@ namespace SqlQuery
                     // The flag takes the next argument as its value. If that argument starts
                     // with '-', i is stepped back so it is parsed as the next flag and this value
                     // stays empty. The same holds for the other flags. A flag given as the last
-                    // argument throws IndexOutOfRangeException, which nothing here catches.
-                    server = args[++i];
+                    // argument gets an empty value.
+                    server = i + 1 < args.Length ? args[++i] : "";
                     if (checkArgs(server))
                     {
                         i--;
@@ -287,7 +287,7 @@ namespace SqlQuery
                 //Administrator account name or based on Windows authentication
                 else if (command.Equals("-userName"))
                 {
-                    userName = args[++i];
+                    userName = i + 1 < args.Length ? args[++i] : "";
                     if (checkArgs(userName))
                     {
                         i--;
@@ -297,7 +297,7 @@ namespace SqlQuery
                 //Administrator password or based on Windows authentication
                 else if (command.Equals("-password"))
                 {
-                    password = args[++i];
+                    password = i + 1 < args.Length ? args[++i] : "";
                     if (checkArgs(password))
                     {
                         i--;
@@ -307,7 +307,7 @@ namespace SqlQuery
                 //Authentication type
                 else if (command.Equals("-auth"))
                 {
-                    String auth = args[++i];
+                    String auth = i + 1 < args.Length ? args[++i] : "";
                     if (checkArgs(auth))
                     {
                         i--;
@@ -326,7 +326,7 @@ namespace SqlQuery
                 else if (command.Equals("-type"))
                 {
                     // The value is read only so it is skipped. It does not change what runs.
-                    String type = args[++i];
+                    String type = i + 1 < args.Length ? args[++i] : "";
                     if (checkArgs(type))
                     {
                         i--;
