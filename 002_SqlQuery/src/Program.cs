@@ -79,8 +79,10 @@ namespace SqlQuery
                         // The version is written whether or not isWrite is set, so
                         // ExistSqlServerService also updates the ini.
                         writeIni(name, "Version", tempKey.GetValue("CurrentVersion").ToString());
+                        tempKey.Close();
                     }
                 }
+                key.Close();
             }
             else
             {
@@ -95,8 +97,10 @@ namespace SqlQuery
                         if (tempKey != null)
                         {
                             writeIni(name, "Version", tempKey.GetValue("CurrentVersion").ToString());
+                            tempKey.Close();
                         }
                     }
+                    key.Close();
                 }
             }
             if (isWrite)
