@@ -142,6 +142,7 @@ namespace SqlBackup
         private static ErrorStatus TaskExecute(string strXml)
         {
             ErrorStatus result = ErrorStatus.OK;
+            string nasPath = null;
 
             // The monitor is started before anything else and never aborted here; Main ends the
             // process with Environment.Exit, which also ends this thread.
@@ -166,7 +167,7 @@ namespace SqlBackup
                     string strBackupPath = rootElement.GetAttribute("BackupPath");
                     string nasName = rootElement.GetAttribute("NasName");
                     string nasPassword = rootElement.GetAttribute("NasPassword");
-                    string nasPath = rootElement.GetAttribute("NasRootPath");
+                    nasPath = rootElement.GetAttribute("NasRootPath");
                     CMN.WriteLog("NasPath:" + nasPath);
                     // On a failed connection, the method returns before DisConnectRemote is
                     // reached.
@@ -321,8 +322,8 @@ namespace SqlBackup
                     {
                         result = ErrorStatus.ForamtErr;
                     }
-                    // Runs only after the task branches complete; when an exception is thrown
-                    // above, the share stays connected.
+                    // Runs after the task branches complete; when an exception is thrown above,
+                    // the catch below disconnects the share.
                     code = NetworkShareConnect.DisConnectRemote(nasPath);
                     if (code != 0)
                     {
@@ -334,6 +335,10 @@ namespace SqlBackup
             {
                 CMN.WriteLog(ex.Message);
                 result = ErrorStatus.RuntimeErr;
+                if (nasPath != null)
+                {
+                    NetworkShareConnect.DisConnectRemote(nasPath);
+                }
             }
             return result;
         }
