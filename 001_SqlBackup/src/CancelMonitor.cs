@@ -28,7 +28,7 @@ namespace SqlBackup
             isCancel = true;
             if (m_Thread!=null)
             {
-                m_Thread.Abort();
+                m_Thread.Join();
             }
         }
         private void method()
