@@ -3,14 +3,14 @@ using System;
 namespace SqlBackup
 {
     /// <summary>
-    /// Watches a named global event from a background thread and raises CancelNotifiy once, either
+    /// Watches a named global event from a background thread and raises CancelNotify once, either
     /// when the event is signalled or when Abort stops the loop.
     /// </summary>
     class CancelMonitor
     {
         private bool isCancel = false;
         private System.Threading.Thread m_Thread;
-        public event SendCancelMessagelHandler CancelNotifiy;
+        public event SendCancelMessageHandler CancelNotify;
         [System.Runtime.InteropServices.DllImport("kernel32", EntryPoint = "CreateEvent")]
         private static extern IntPtr CreateEvent(Int32 lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "WaitForSingleObject")]
@@ -19,7 +19,7 @@ namespace SqlBackup
         private static extern bool CloseHandle(IntPtr Handle);
         public void startMonitor()
         {
-            m_Thread = new System.Threading.Thread(method);
+            m_Thread = new System.Threading.Thread(WaitForCancel);
             isCancel = false;
             m_Thread.Start();
         }
@@ -31,7 +31,7 @@ namespace SqlBackup
                 m_Thread.Join();
             }
         }
-        private void method()
+        private void WaitForCancel()
         {
             // Auto-reset, initially unsignalled event in the Global namespace, so a signal from
             // another session reaches this process; if the event already exists, the existing one
@@ -45,9 +45,9 @@ namespace SqlBackup
           
             // Handlers are invoked on this monitor thread, not on the thread that subscribed, and
             // the event fires on Abort as well as on a real signal.
-            if (CancelNotifiy!=null)
+            if (CancelNotify!=null)
             {
-                CancelNotifiy();
+                CancelNotify();
             }
             CloseHandle(evt);
         }

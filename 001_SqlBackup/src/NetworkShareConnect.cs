@@ -47,7 +47,7 @@ namespace SqlBackup
         [DllImport("Mpr.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         private extern static int WNetUseConnection(
          IntPtr hwndOwner,
-         NetworkShareConnect.CNETRESOURCE lpNetResouce,
+         NetworkShareConnect.CNETRESOURCE lpNetResource,
          string lpPassword,
          string lpUserID,
          int dwFlags,
@@ -59,7 +59,7 @@ namespace SqlBackup
         private extern static int WNetAddConnection2A(NetworkShareConnect.NETRESOURCE[] lpNetResource, string lpPassword, string lpUserName, int dwFlags);
 
         [DllImport("Mpr.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
-        private extern static int WNetAddConnection3A(IntPtr hwndOwner, NetworkShareConnect.CNETRESOURCE lpNetResouce,
+        private extern static int WNetAddConnection3A(IntPtr hwndOwner, NetworkShareConnect.CNETRESOURCE lpNetResource,
             string lpPassword, string lpUserID, int dwFlags);
 
 

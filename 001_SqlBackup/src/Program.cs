@@ -11,7 +11,7 @@ using System.IO.Compression;
 
 namespace SqlBackup
 {
-    public delegate void SendCancelMessagelHandler();
+    public delegate void SendCancelMessageHandler();
     class Program
     {
         /// <summary>
@@ -92,7 +92,7 @@ namespace SqlBackup
         /// <summary>
         /// Values outside 0 to 2 fall back to NoCompression.
         /// </summary>
-        private static System.IO.Compression.CompressionLevel transforLevel(int level)
+        private static System.IO.Compression.CompressionLevel transformLevel(int level)
         {
             System.IO.Compression.CompressionLevel cl = CompressionLevel.NoCompression;
             switch (level)
@@ -180,7 +180,7 @@ namespace SqlBackup
                     if (taskType == TaskType.BackupTask)
                     {
                         BackupType backupType = (BackupType)Int32.Parse(rootElement.GetAttribute("BackupType"));
-                        System.IO.Compression.CompressionLevel EnumCompreLevel = transforLevel(Int32.Parse(rootElement.GetAttribute("CompreLevel")));
+                        System.IO.Compression.CompressionLevel EnumCompreLevel = transformLevel(Int32.Parse(rootElement.GetAttribute("CompreLevel")));
 
                         // BackupPath is joined directly to the guid, so it must already end with a
                         // separator; for example "D:\bk\" and "abc" give "D:\bk\abc.xml".
@@ -222,7 +222,7 @@ namespace SqlBackup
                         MMSQLBackup Backup = new MMSQLBackup(BackupParame);
                         // Cancel is wired only after the engine exists; a cancel signal that
                         // arrives earlier fires with no handler and is lost.
-                        monitor.CancelNotifiy += new SendCancelMessagelHandler(Backup.cancel);
+                        monitor.CancelNotify += new SendCancelMessageHandler(Backup.cancel);
                         result = Backup.StartBackup();
                         CMN.WriteLog("EResult = Backup.StartBackup();");
                     }
@@ -270,7 +270,7 @@ namespace SqlBackup
                             }
                         }
                         MMSQLRestore Restore = new MMSQLRestore(Restoreparame);
-                        monitor.CancelNotifiy += new SendCancelMessagelHandler(Restore.Cancel);
+                        monitor.CancelNotify += new SendCancelMessageHandler(Restore.Cancel);
                         result = Restore.StartRestore();
                     }
                     else if (taskType == TaskType.BackupHistory)
@@ -349,7 +349,7 @@ namespace SqlBackup
         /// <param name="bytes">要发送的字符串</param>
         /// <param name="type">要构建的结构体类型</param>
         /// <returns>返回发送的消息</returns>
-        public static Object BytesToStuct(byte[] bytes, Type type)
+        public static Object BytesToStruct(byte[] bytes, Type type)
         {
             //得到结构体的大小
             int iSize = Marshal.SizeOf(type);
