@@ -66,8 +66,8 @@ namespace SqlBackup
         /// </summary>
         internal static void writeIni(string lpApplicationName, string lpKeyName, string lpString)
         {
-            string tempFile = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DortavikBR\\database.ini";
-            WritePrivateProfileString(getBytes(lpApplicationName), getBytes(lpKeyName), getBytes(lpString), tempFile);
+            string iniFile = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DortavikBR\\database.ini";
+            WritePrivateProfileString(getBytes(lpApplicationName), getBytes(lpKeyName), getBytes(lpString), iniFile);
         }
 
         private static bool checkArgs(string str)
@@ -92,19 +92,19 @@ namespace SqlBackup
         /// <summary>
         /// Values outside 0 to 2 fall back to NoCompression.
         /// </summary>
-        private static System.IO.Compression.CompressionLevel transformLevel(int level)
+        private static CompressionLevel transformLevel(int level)
         {
-            System.IO.Compression.CompressionLevel cl = CompressionLevel.NoCompression;
+            CompressionLevel cl = CompressionLevel.NoCompression;
             switch (level)
             {
                 case 0:
-                    cl = System.IO.Compression.CompressionLevel.NoCompression;
+                    cl = CompressionLevel.NoCompression;
                     break;
                 case 1:
-                    cl = System.IO.Compression.CompressionLevel.Fastest;
+                    cl = CompressionLevel.Fastest;
                     break;
                 case 2:
-                    cl = System.IO.Compression.CompressionLevel.Optimal;
+                    cl = CompressionLevel.Optimal;
                     break;
             }
             return cl;
@@ -137,9 +137,9 @@ namespace SqlBackup
         /// <summary>
         /// 任务执行
         /// </summary>
-        /// <param name="strXml">xml filename</param>
+        /// <param name="xmlFile">xml filename</param>
         /// <returns></returns>
-        private static ErrorStatus TaskExecute(string strXml)
+        private static ErrorStatus TaskExecute(string xmlFile)
         {
             ErrorStatus result = ErrorStatus.OK;
             string nasPath = null;
@@ -148,11 +148,11 @@ namespace SqlBackup
             // process with Environment.Exit, which also ends this thread.
             CancelMonitor monitor = new CancelMonitor();
             monitor.startMonitor();
-            CMN.WriteLog("TaskExecuteXml: " + strXml);
+            CMN.WriteLog("TaskExecuteXml: " + xmlFile);
             try
             {
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.Load(strXml);
+                xmlDoc.Load(xmlFile);
                 CMN.WriteLog("xmlDoc.Load");
                 XmlElement rootElement = xmlDoc.DocumentElement;
                 if (null != rootElement)
@@ -180,7 +180,7 @@ namespace SqlBackup
                     if (taskType == TaskType.BackupTask)
                     {
                         BackupType backupType = (BackupType)Int32.Parse(rootElement.GetAttribute("BackupType"));
-                        System.IO.Compression.CompressionLevel EnumCompreLevel = transformLevel(Int32.Parse(rootElement.GetAttribute("CompreLevel")));
+                        CompressionLevel compreLevel = transformLevel(Int32.Parse(rootElement.GetAttribute("CompreLevel")));
 
                         // BackupPath is joined directly to the guid, so it must already end with a
                         // separator; for example "D:\bk\" and "abc" give "D:\bk\abc.xml".
@@ -199,10 +199,9 @@ namespace SqlBackup
                         BackupParame.tasktype = taskType;
                         BackupParame.taskGuid = strTaskGuid;
                         BackupParame.backuptype = backupType;
-                        XmlNodeList sqlParames = rootElement.ChildNodes;
                         // Every child node must carry all six attributes; a missing one throws
                         // NullReferenceException, and a comment or whitespace node throws too.
-                        foreach (XmlNode n in sqlParames)
+                        foreach (XmlNode n in rootElement.ChildNodes)
                         {
                             SqlNode bn = new SqlNode();
                             XmlAttributeCollection attrs = n.Attributes;
@@ -213,16 +212,16 @@ namespace SqlBackup
                             bn.ImgPassword = attrs["ImgPassword"].Value;
                             bn.loginType = (LoginType)Int32.Parse(attrs["LoginType"].Value);
                             bn.backupType = backupType;
-                            bn.CompreLevel = EnumCompreLevel;
+                            bn.CompreLevel = compreLevel;
                             // A fresh GUID per database keeps backup files of one run from
                             // colliding.
-                            bn.FileName = string.Format("{0}.bak", Guid.NewGuid().ToString());
+                            bn.FileName = string.Format("{0}.bak", Guid.NewGuid());
                             BackupParame.BackupNode.Add(bn);
                         }
                         MMSQLBackup Backup = new MMSQLBackup(BackupParame);
                         // Cancel is wired only after the engine exists; a cancel signal that
                         // arrives earlier fires with no handler and is lost.
-                        monitor.CancelNotify += new SendCancelMessageHandler(Backup.cancel);
+                        monitor.CancelNotify += Backup.cancel;
                         result = Backup.StartBackup();
                         CMN.WriteLog("EResult = Backup.StartBackup();");
                     }
@@ -263,27 +262,24 @@ namespace SqlBackup
                             Restoreparame.loginType = (LoginType)Int32.Parse(attrs["LoginType"].Value);
                             Restoreparame.BackupId =int.Parse( attrs["BackupId"].Value);
                             CMN.WriteLog("RestoreParame.BackupId");
-                            XmlNodeList sqlParames = rootElement.ChildNodes;
-                            foreach (XmlNode n in sqlParames)
+                            foreach (XmlNode n in rootElement.ChildNodes)
                             {
                                 Restoreparame.Databases.Add(n.Attributes["Database"].Value);
                             }
                         }
                         MMSQLRestore Restore = new MMSQLRestore(Restoreparame);
-                        monitor.CancelNotify += new SendCancelMessageHandler(Restore.Cancel);
+                        monitor.CancelNotify += Restore.Cancel;
                         result = Restore.StartRestore();
                     }
                     else if (taskType == TaskType.BackupHistory)
                     {
-                        BackupType backupType = BackupType.FullBackup;
                         SqlBackupParame BackupParame = new SqlBackupParame();
                         BackupParame.backupPath = strBackupPath;
                         BackupParame.sqltype = sqlType;
                         BackupParame.tasktype = taskType;
                         BackupParame.taskGuid = strTaskGuid;
-                        BackupParame.backuptype = backupType;
-                        XmlNodeList sqlParames = rootElement.ChildNodes;
-                        foreach (XmlNode n in sqlParames)
+                        BackupParame.backuptype = BackupType.FullBackup;
+                        foreach (XmlNode n in rootElement.ChildNodes)
                         {
                             SqlNode bn = new SqlNode();
                             XmlAttributeCollection attrs = n.Attributes;
@@ -387,9 +383,9 @@ namespace SqlBackup
             ErrorStatus result = ErrorStatus.OK;
             try
             {
-                string tempFile = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DortavikBR\\SqlTaskInfo.xml";
+                string taskFile = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\DortavikBR\\SqlTaskInfo.xml";
 
-                result = TaskExecute(tempFile);
+                result = TaskExecute(taskFile);
             }
             catch (Exception ex)
             {
