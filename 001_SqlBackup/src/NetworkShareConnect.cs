@@ -38,7 +38,7 @@ namespace SqlBackup
         }
 
         /// <summary>
-        /// These flags are not passed anywhere below; every call uses 0 or 1.
+        /// Only CONNECT_UPDATE_PROFILE is passed below; the other calls use 0.
         /// </summary>
         const int CONNECT_INTERACTIVE = 8;
         const int CONNECT_PROMPT = 16;
@@ -103,22 +103,22 @@ namespace SqlBackup
         {
             NETRESOURCE[] nr = new NETRESOURCE[1];
             // dwScope 2, dwType 1, dwDisplayType 3, dwUsage 1 describe a remembered disk share;
-            // flag 1 asks for the mapping to be saved in the user profile.
+            // CONNECT_UPDATE_PROFILE asks for the mapping to be saved in the user profile.
             nr[0].dwScope = 2;
             nr[0].dwType = 1;
             nr[0].dwDisplayType = 3;
             nr[0].dwUsage = 1;
             nr[0].lpRemoteName = remotePath;
-            int ret = WNetAddConnection2A(nr, password, userName, 1);
+            int ret = WNetAddConnection2A(nr, password, userName, CONNECT_UPDATE_PROFILE);
             return ret;
         }
 
 
         public static int DisConnectRemote(string remoteUNC)
         {
-            // Flag 1 also removes the remembered mapping, and fForce true drops it even when files
-            // are open.
-            return WNetCancelConnection2(remoteUNC, 1, true);
+            // CONNECT_UPDATE_PROFILE also removes the remembered mapping, and fForce true drops it
+            // even when files are open.
+            return WNetCancelConnection2(remoteUNC, CONNECT_UPDATE_PROFILE, true);
         }
 
         /// <summary>
