@@ -142,30 +142,23 @@ namespace SqlQuery
         {
             String databaseStr = "";
 
-            SqlConnection tempConn = null;
-
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.Password = password;
             builder.UserID = userName;
             builder.DataSource = instance;
             // With IntegratedSecurity set, the current Windows account is used for the connection.
             builder.IntegratedSecurity = isWindowsAuth;
-            string connectionString = builder.ConnectionString;
-            tempConn = new SqlConnection(connectionString);
+            SqlConnection conn = new SqlConnection(builder.ConnectionString);
 
             DataTable dt = new DataTable();
-            SqlDataAdapter da = new SqlDataAdapter("select * from master..sysdatabases", tempConn);
-            lock (da)
-            {
-                // Fill opens and closes the connection itself when it is closed. Any login or
-                // query failure comes out of here as an exception, which Main catches.
-                da.Fill(dt);
-            }
+            SqlDataAdapter da = new SqlDataAdapter("select * from master..sysdatabases", conn);
+            // Fill opens and closes the connection itself when it is closed. Any login or
+            // query failure comes out of here as an exception, which Main catches.
+            da.Fill(dt);
             int count = 1;
             foreach (DataRow row in dt.Rows)
             {
-                String temp = row["name"].ToString();
-                databaseStr = databaseStr + temp;
+                databaseStr = databaseStr + row["name"].ToString();
                 if (count < dt.Rows.Count)
                 {
                     databaseStr = databaseStr + ",";
@@ -211,21 +204,18 @@ namespace SqlQuery
         {
             bool result = false;
 
-            SqlConnection tempConn = null;
-
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.Password = password;
             builder.UserID = userName;
             builder.DataSource = server;
             builder.InitialCatalog = "master";
             builder.IntegratedSecurity = false;
-            string connectionString = builder.ConnectionString;
-            tempConn = new SqlConnection(connectionString);
+            SqlConnection conn = new SqlConnection(builder.ConnectionString);
 
             try
             {
-                tempConn.Open();
-                tempConn.Close();
+                conn.Open();
+                conn.Close();
                 result = true;
             }
             catch (Exception e)
