@@ -53,7 +53,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B1_FullBackupOfTwoDatabases()
+        public void FullBackupOfTwoDatabases()
         {
             Database("b1a", "one");
             Database("b1b", "two");
@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B2_IncrementalBackupIsFullFirstThenDifferential()
+        public void IncrementalBackupIsFullFirstThenDifferential()
         {
             Database("b2", "v1");
             Assert.Equal(0, host.Task(Backup(1, "", "b2")));
@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B3_RestoresAFullAndAnIncrementalBackup()
+        public void RestoresAFullAndAnIncrementalBackup()
         {
             Database("b3", "v1");
             Assert.Equal(0, host.Task(Backup(0, "", "b3")));
@@ -112,7 +112,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B3_RefusesAnExistingDatabaseAWrongPasswordAndAMissingBackup()
+        public void RefusesAnExistingDatabaseAWrongPasswordAndAMissingBackup()
         {
             Database("b3e", "v1");
             Assert.Equal(0, host.Task(Backup(0, "", "b3e")));
@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B4_BackupHistoryIsCopiedOnceAndRestorable()
+        public void BackupHistoryIsCopiedOnceAndRestorable()
         {
             string source = Directory.CreateDirectory(bk + "source").FullName;
             using (SqlConnection conn = new SqlConnection("Data Source=.;User ID=sa;Password=top-secret"))
@@ -149,7 +149,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B5_CancelStopsTheRunningTask()
+        public void CancelStopsTheRunningTask()
         {
             Database("b5", "x");
             File.WriteAllText(Host.Dir + "/SqlTaskInfo.xml", Backup(0, "", "b5"));
@@ -175,7 +175,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B6_NasShareIsConnectedFirst()
+        public void NasShareIsConnectedFirst()
         {
             Database("b6", "x");
             Assert.Equal(3, host.Task(Backup(0, "NasRootPath=\"\\\\nas\\none\" NasName=\"u\" NasPassword=\"p\"", "b6")));
@@ -183,7 +183,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B7_BadTaskFiles()
+        public void BadTaskFiles()
         {
             Assert.Equal(2, host.Task("<Task SqlType=\"0\" TaskType=\"5\" />"));
             Assert.Equal(1, host.Task(Backup(0, "", "b7").Replace("Database=\"b7\" ", "")));

@@ -18,7 +18,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Q1_ListsTheInstancesOfTheRegistry()
+        public void ListsTheInstancesOfTheRegistry()
         {
             File.Delete(Host.Dir + "/database.ini");
             host.Run("SqlQuery");
@@ -33,7 +33,7 @@ namespace Tests
         }
     
         [Fact]
-        public void Q2_ListsTheDatabasesOfTheDefaultInstance()
+        public void ListsTheDatabasesOfTheDefaultInstance()
         {
             host.Run("SqlQuery", "-server", ".", "-userName", "sa", "-password", "top-secret", "-auth", "sql");
             string[] databases = Host.Ini("MSSQLSERVER", "Database").Split(',');
@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Q2_WritesANamedInstanceUnderItsOwnName()
+        public void WritesANamedInstanceUnderItsOwnName()
         {
             host.Run("SqlQuery", "-server", "localhost\\SQLEXPRESS", "-userName", "sa", "-password", "top-secret");
             Assert.StartsWith("master,tempdb,model,msdb", Host.Ini("SQLEXPRESS", "Database"));
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Q3_ReportsAMissingArgumentAndAFailedLogin()
+        public void ReportsAMissingArgumentAndAFailedLogin()
         {
             host.Run("SqlQuery", "-server", ".", "-userName", "sa");
             Assert.Equal("1", Host.Ini(Key, "Error"));
